@@ -66,9 +66,12 @@ namespace LiteGet
             ClientSize = new Size(NominalW, NominalH);
             Build();
             KeyDown += delegate(object s, KeyEventArgs e) { if (e.KeyCode == Keys.Escape) { Close(); e.Handled = true; } };
-            DpiChanged += delegate { LayoutUi(); };
+            // Mono has no DpiChanged: the hook lives in its own method, so only that call fails there.
+            try { FollowDpi(); } catch { }
             Resize += delegate { LayoutUi(); };
         }
+
+        private void FollowDpi() { DpiChanged += delegate { LayoutUi(); }; }
 
         /// <summary>Size + place after handle creation, scaled to the window's DPI.</summary>
         protected override void OnLoad(EventArgs e)

@@ -79,9 +79,12 @@ namespace LiteGet
             };
             // Both handlers recompute every region, because the rectangles are cached fields that
             // go stale when size or DPI changes.
-            DpiChanged += (a, b) => LayoutUi();
+            // Mono has no DpiChanged: the hook lives in its own method, so only that call fails there.
+            try { FollowDpi(); } catch { }
             Resize += (a, b) => LayoutUi();
         }
+
+        private void FollowDpi() { DpiChanged += (a, b) => LayoutUi(); }
 
         private void OnConfirm()
         {

@@ -1,0 +1,47 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Windows.Forms;
+using Xunit;
+
+namespace LiteGet.Tests
+{
+    public class WidgetTests
+    {
+        [Fact]
+        public void TaskListPaintsEveryState()
+        {
+            using (var list = new TaskListView { Width = 640, Height = 400 })
+            using (var bmp = new Bitmap(640, 400))
+            {
+                foreach (DlState st in Enum.GetValues(typeof(DlState)))
+                    list.Items.Add(new DownloadTask("http://127.0.0.1/" + st, "") { State = st, Received = 10, Total = st == DlState.Running ? 100 : 0, Speed = 2000, Attempt = 2 });
+                list.DrawToBitmap(bmp, new Rectangle(0, 0, 640, 400));
+                list.Items.Clear();
+                list.DrawToBitmap(bmp, new Rectangle(0, 0, 640, 400));
+            }
+        }
+
+        [Fact]
+        public void SettingsDialogSwitchesAndSavesTheLanguage()
+        {
+            TestEnv.Init();
+            var set = new Settings();
+            try
+            {
+                using (var dlg = new SettingsDialog(set, false))
+                {
+                    dlg.Show();
+                    dlg.UiSetTab(1);
+                    Assert.True(dlg.UiLanguageVisible);
+                    dlg.UiSelectLanguage(3);   // 繁體中文
+                    Assert.Equal("zh-Hant", Lang.Code);
+                    Assert.Equal("zh-Hant", Settings.Load().Lang);
+                    Assert.Equal("繁體中文", dlg.UiLanguageText);
+                    dlg.Close();
+                }
+            }
+            finally { Lang.Set("en"); File.Delete(Settings.FilePath); }
+        }
+    }
+}
