@@ -9,6 +9,8 @@ namespace LiteGet
         public string Url = string.Empty;
         // 清单里 B 列的新名字；空 = 按服务器 / 链接取名
         public string NewName = string.Empty;
+        // 1-based place in its batch, for the 序号 naming modes
+        public int Index;
         public string Title = string.Empty;
         public string FilePath = string.Empty;
         public volatile DlState State = DlState.Pending;
