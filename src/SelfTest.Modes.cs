@@ -412,16 +412,18 @@ namespace LiteGet
                     {
                         r.Line("窗口：" + form.Bounds + " 屏幕工作区：" + Screen.FromControl(form).WorkingArea);
                         Rectangle normal = form.Bounds;
-                        ClickCaption(dpy, form, 1);
-                        r.Check("最大化：点一下", form.WindowState == FormWindowState.Maximized, "WindowState=" + form.WindowState + " Bounds=" + form.Bounds);
-                        ClickCaption(dpy, form, 1);
-                        r.Check("还原：点一下", form.WindowState == FormWindowState.Normal && form.Bounds == normal, "WindowState=" + form.WindowState + " Bounds=" + form.Bounds);
-                        ClickCaption(dpy, form, 0);
-                        r.Check("最小化：点一下", form.WindowState == FormWindowState.Minimized, "WindowState=" + form.WindowState + " Visible=" + form.Visible + " Bounds=" + form.Bounds);
+                        int n = ClickCaption(dpy, form, 1);
+                        bool max = form.WindowState == FormWindowState.Maximized;
+                        r.Check("最大化：点一下", max, Seen(form, n));
+                        n = ClickCaption(dpy, form, 1);
+                        r.Check("还原：点一下", max && form.WindowState == FormWindowState.Normal && form.Bounds == normal, (max ? "" : "窗口没能最大化，还原无从检验；") + Seen(form, n));
+                        if (form.WindowState != FormWindowState.Normal) { form.WindowState = FormWindowState.Normal; Pump(400); }
+                        n = ClickCaption(dpy, form, 0);
+                        r.Check("最小化：点一下", form.WindowState == FormWindowState.Minimized, Seen(form, n));
                         if (form.WindowState != FormWindowState.Normal) { form.WindowState = FormWindowState.Normal; Pump(400); }
                         form.Activate();
-                        ClickCaption(dpy, form, 2);
-                        r.Check("关闭：点一下", form.IsDisposed || !form.Visible, "Visible=" + (!form.IsDisposed && form.Visible));
+                        n = ClickCaption(dpy, form, 2);
+                        r.Check("关闭：点一下", form.IsDisposed || !form.Visible, "按钮收到 " + n + " 次 Click · Visible=" + (!form.IsDisposed && form.Visible));
                     }
                     return 0;
                 });
@@ -430,12 +432,21 @@ namespace LiteGet
             return r.End(null);
         }
 
-        // 0 最小化 / 1 最大化·还原 / 2 关闭：把指针移到按钮中心，按下、松开各一次
-        private static void ClickCaption(IntPtr dpy, MainForm form, int which)
+        private static string Seen(Form f, int clicks)
+        {
+            return "按钮收到 " + clicks + " 次 Click · WindowState=" + f.WindowState + " Bounds=" + f.Bounds;
+        }
+
+        // 0 最小化 / 1 最大化·还原 / 2 关闭：把指针移到按钮中心，按下、松开各一次；返回按钮收到的 Click 次数
+        private static int ClickCaption(IntPtr dpy, MainForm form, int which)
         {
             Rectangle b = form.UiCaptionScreenRects()[which];
             Point p = new Point(b.X + b.Width / 2, b.Y + b.Height / 2);
-            Console.WriteLine("  点击 " + new[] { "最小化", "最大化/还原", "关闭" }[which] + " @ " + p + "  按钮 " + b);
+            Control hit = form;
+            for (Control c = form; c != null; c = c.GetChildAtPoint(c.PointToClient(p))) hit = c;
+            int clicks = 0;
+            hit.Click += delegate { clicks++; };
+            Console.WriteLine("  点击 " + new[] { "最小化", "最大化/还原", "关闭" }[which] + " @ " + p + "  按钮 " + b + " -> " + hit.GetType().Name);
             if (dpy != IntPtr.Zero)
             {
                 XTestFakeMotionEvent(dpy, -1, p.X, p.Y, UIntPtr.Zero);
@@ -456,6 +467,7 @@ namespace LiteGet
                 mouse_event(0x0004, 0, 0, 0, UIntPtr.Zero);   // MOUSEEVENTF_LEFTUP
             }
             Pump(700);
+            return clicks;
         }
 
         // ---- --shot / --shot-live / --shot-dialog -----------------------------------------------
