@@ -330,8 +330,16 @@ namespace LiteGet
                     string tag = "[" + d.Code + "] ";
                     r.Check(tag + "切换语言：已应用并保存", Lang.Code == d.Code && dlg.UiSavedLang == d.Code && Settings.Load().Lang == d.Code && dlg.UiLanguageText == d.Native,
                         Lang.Code + " " + dlg.UiSavedLang + " " + dlg.UiLanguageText);
-                    r.Check(tag + "设置：下拉框宽度放得下最宽的选项", dlg.UiSelectsFit(), dlg.UiSelectMetrics());
-                    r.Check(tag + "设置：居中于主窗口", dlg.UiCenteredOnOwner(), dlg.UiPlacementText);
+                    // 已打开的对话框只重译语言页；新开一个，看这门语言下的整套布局
+                    using (var fresh = new SettingsDialog(Settings.Load(), false))
+                    {
+                        fresh.Show(form);
+                        Pump(100);
+                        r.Check(tag + "设置：页签已翻译，下拉框放得下最宽的选项", fresh.UiAllTabs == Lang.T("通用") + " / " + Lang.T("语言") + " / " + Lang.T("关于")
+                            && fresh.UiSelectsFit(), fresh.UiAllTabs + " · " + fresh.UiSelectMetrics());
+                        r.Check(tag + "设置：居中于主窗口", fresh.UiCenteredOnOwner(), fresh.UiPlacementText);
+                        fresh.Close();
+                    }
                     r.Check(tag + "命名下拉框：最宽选项放得下且离箭头足够远", SelectSafe(form.UiNamingSelect), form.UiNamingSelect.TestMetrics());
                     FileDropZone zone = form.UiDropZone;
                     string file = zone.FileName;
@@ -413,7 +421,8 @@ namespace LiteGet
                         r.Line("窗口：" + form.Bounds + " 屏幕工作区：" + Screen.FromControl(form).WorkingArea);
                         Rectangle normal = form.Bounds;
                         int n = ClickCaption(dpy, form, 1);
-                        bool max = form.WindowState == FormWindowState.Maximized;
+                        // Mono 在窗口管理器把窗口放大后仍可能报 Normal：铺满工作区也算最大化
+                        bool max = form.WindowState == FormWindowState.Maximized || form.Bounds == Screen.FromControl(form).WorkingArea;
                         r.Check("最大化：点一下", max, Seen(form, n));
                         n = ClickCaption(dpy, form, 1);
                         r.Check("还原：点一下", max && form.WindowState == FormWindowState.Normal && form.Bounds == normal, (max ? "" : "窗口没能最大化，还原无从检验；") + Seen(form, n));
@@ -499,8 +508,8 @@ namespace LiteGet
                     form.UiSetSaveDir(dir);
                     form.UiPaste(b + "slow.bin\r\n" + b + "slow.bin?part=2\r\n" + b + "small.txt\r\n" + b + "big.bin\r\n");
                     form.UiStart();
-                    // 等到第一个 slow.bin 下到三成左右再拍
-                    PumpUntil(() => form.UiTasks.Exists(t => t.State == DlState.Running && t.Received > TestServer.SlowSize * 3 / 10), 20000);
+                    // 等到有一个 slow.bin 下到两成以上再拍
+                    PumpUntil(() => form.UiTasks.Exists(t => t.State == DlState.Running && t.Received > TestServer.SlowSize / 5), 20000);
                     SavePng(form, args.Length > 1 ? args[1] : "shot-live.png");
                     form.UiCancel();
                     PumpUntil(() => !form.UiRunning, 10000);
