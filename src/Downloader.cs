@@ -51,6 +51,7 @@ namespace LiteGet
 
             var changed = new List<DownloadTask>();
             Run run;
+            bool idle;
             lock (_lock)
             {
                 run = _run;
@@ -81,9 +82,11 @@ namespace LiteGet
                     var th = new Thread(Work) { IsBackground = true, Name = "download" };
                     th.Start(run);
                 }
+                // 没有要下的任务：这一轮当场结束
+                idle = run.Workers == 0;
             }
             foreach (var t in changed) Raise(t);
-            if (!Running && run.Queue.Count == 0) { run.Ended.Set(); RaiseFinished(); }
+            if (idle) { run.Ended.Set(); RaiseFinished(); }
         }
 
         public void Pause() { Stop(1); }
@@ -396,7 +399,7 @@ namespace LiteGet
         private string Claim(Ctx ctx, HttpWebResponse resp)
         {
             DownloadTask t = ctx.Task;
-            var uri = new Uri(t.Url);
+            Uri uri = resp.ResponseUri;
             string name = Names.Sanitize(FromDisposition(resp.Headers["Content-Disposition"]));
             if (name.Length == 0)
             {

@@ -99,9 +99,9 @@ namespace LiteGet.Tests
         }
 
         [Fact]
-        public void SilentServerTimesOut()
+        public void SilentOrShortServerFails()
         {
-            // answers /headers with headers and then nothing; /quiet with nothing at all
+            // answers /headers with headers and then nothing, /quiet with nothing at all, /short with 10 of 1000 bytes
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var held = new List<TcpClient>();
@@ -116,11 +116,10 @@ namespace LiteGet.Tests
                         var s = c.GetStream();
                         var head = new StringBuilder();
                         while (!head.ToString().EndsWith("\r\n\r\n")) head.Append((char)s.ReadByte());
-                        if (!head.ToString().Contains("/quiet"))
-                        {
-                            byte[] h = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/octet-stream\r\nContent-Length: 1000\r\n\r\n");
-                            s.Write(h, 0, h.Length);
-                        }
+                        if (head.ToString().Contains("/quiet")) continue;
+                        byte[] h = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/octet-stream\r\nContent-Length: 1000\r\n\r\n");
+                        s.Write(h, 0, h.Length);
+                        if (head.ToString().Contains("/short")) { s.Write(h, 0, 10); c.Close(); }
                     }
                 }
                 catch { }
@@ -128,10 +127,11 @@ namespace LiteGet.Tests
             try
             {
                 string url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
-                var t = Get(Opts(timeout: 1), TestEnv.NewDir(), url + "headers.bin", url + "quiet.bin");
+                var t = Get(Opts(timeout: 1), TestEnv.NewDir(), url + "headers.bin", url + "quiet.bin", url + "short.bin");
                 Assert.Equal(DlState.Failed, t[0].State);
                 Assert.Equal(Lang.F("下载超时（{0} 秒没有收到数据）", 1), t[0].Error);
                 Assert.Equal(Lang.T("连接服务器超时"), t[1].Error);
+                Assert.Equal(Lang.F("连接被提前中断，已收到 {0} / {1}", "10 B", "1000 B"), t[2].Error);
             }
             finally
             {
