@@ -152,7 +152,8 @@ namespace LiteGet.Tests
             Action<Action> runUntilBytes = stop =>
             {
                 d.Start(tasks);
-                for (int i = 0; i < 400 && (slow.State != DlState.Running || slow.Received == 0); i++) Thread.Sleep(10);
+                // past the first segment's share: the single stream that follows the 200 to a Range is running
+                for (int i = 0; i < 400 && (slow.State != DlState.Running || slow.Received <= TestServer.SlowSize / 4); i++) Thread.Sleep(10);
                 stop();
                 Assert.True(d.Wait(10000));
             };
