@@ -5,7 +5,7 @@ using System.Threading;
 namespace LiteGet
 {
     /// <summary>命令行的诊断与自检模式。</summary>
-    internal static class SelfTest
+    internal static partial class SelfTest
     {
         /// <summary>
         /// --get &lt;链接&gt;：用保存的设置，经下载引擎把一个链接下到当前文件夹，并打印
