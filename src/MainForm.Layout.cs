@@ -117,7 +117,9 @@ namespace LiteGet
         /// <summary>Every text of the window in the current language (SettingsDialog.LanguageChanged).</summary>
         private void Retranslate()
         {
-            RightToLeft = Lang.Rtl ? RightToLeft.Yes : RightToLeft.No;
+            // changing RightToLeft recreates the window's handle, which would take the open settings
+            // dialog with it: OpenSettings applies it once the dialog is closed
+            if (!_inSettings) ApplyRtl();
             _tip.SetToolTip(_btnSettings, Lang.T("设置：并发数、重试次数、超时时间，以及版本信息"));
             _tip.SetToolTip(_btnClose, Lang.T("关闭"));
             _paste.Placeholder = Lang.T("一行一个链接，也可以整段复制粘贴");
@@ -147,6 +149,8 @@ namespace LiteGet
             UpdateButtons();
             Invalidate(true);
         }
+
+        private void ApplyRtl() { RightToLeft = Lang.Rtl ? RightToLeft.Yes : RightToLeft.No; }
 
         private void UpdateButtons()
         {

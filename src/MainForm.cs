@@ -30,7 +30,7 @@ namespace LiteGet
         private readonly System.Windows.Forms.Timer _tick = new System.Windows.Forms.Timer();
         private Batch _cur;
         // true from Start until the UI has handled Finished (and the packing after it)
-        private bool _busy, _paused, _packing, _closing;
+        private bool _busy, _paused, _packing, _closing, _inSettings;
         // what the running batch was asked to do: 0 nothing, 1 pause, 2 cancel
         private int _stop;
         private volatile bool _dirty;
@@ -238,11 +238,17 @@ namespace LiteGet
         private void OpenSettings()
         {
             if (UiQuiet) return;
-            using (var dlg = new SettingsDialog(_set, _busy))
+            _inSettings = true;
+            try
             {
-                dlg.LanguageChanged = Retranslate;
-                dlg.ShowDialog(this);
+                using (var dlg = new SettingsDialog(_set, _busy))
+                {
+                    dlg.LanguageChanged = Retranslate;
+                    dlg.ShowDialog(this);
+                }
             }
+            finally { _inSettings = false; }
+            ApplyRtl();
         }
 
         // ---- start / pause / cancel ----------------------------------------------------------
