@@ -571,6 +571,8 @@ namespace LiteGet
                 case TaskCommand.Retry:
                     if (_busy || _paused) { Say("请等待当前任务结束后再重试"); break; }
                     _packed.Remove(t);
+                    // 引擎跳过已完成的任务：重新下载时当作新任务（另取文件名）
+                    if (t.State == DlState.Done) { t.State = DlState.Pending; t.FilePath = string.Empty; t.Received = 0; }
                     _cur = _batchOf[t];
                     Run(new List<DownloadTask> { t }, "开始下载…");
                     break;

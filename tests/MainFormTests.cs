@@ -151,6 +151,16 @@ namespace LiteGet.Tests
                 Wait(() => !f.UiRunning);
                 Assert.Equal(DlState.Canceled, t.State);
                 Assert.Equal(Lang.F("已停止 · 完成 {0} / {1}", 0, 1), f.UiStatusText);
+
+                // 下载中关窗：先问，再停下引擎，.part 留着
+                f.UiPaste(srv.BaseUrl + "slow.bin?3");
+                f.UiStart();
+                t = f.UiTasks[0];
+                Wait(() => t.Received > 0);
+                f.Close();
+                Assert.Equal(Lang.F("还有 {0} 个任务正在下载。\n\n退出后未完成的部分会保留为 .part 文件，下次可以续传。", 1), f.UiLastMessage);
+                Assert.True(File.Exists(t.FilePath + ".part"));
+                Assert.NotEqual(DlState.Running, t.State);
             }
         }
 
@@ -172,6 +182,11 @@ namespace LiteGet.Tests
                 f.UiRetryFailed();
                 Wait(() => !f.UiRunning);
                 Assert.Equal(DlState.Done, flaky.State);
+                string first = flaky.FilePath;
+                f.UiCommand(flaky, TaskCommand.Retry);
+                Wait(() => !f.UiRunning);
+                Assert.Equal(DlState.Done, flaky.State);
+                Assert.NotEqual(first, flaky.FilePath);
 
                 // 完成后的任务命令
                 File.Delete(small.FilePath);
