@@ -282,6 +282,7 @@ namespace LiteGet
         private static void UiDownload(Report r, MainForm form, string b, string dir)
         {
             RoundedTextArea box = form.UiPasteBox;
+            box.HintSync();
             r.Check("粘贴框：占位提示只在空且无焦点时显示", box.HintVisible == (box.Box.TextLength == 0 && !box.Box.Focused), box.HintDebug());
             form.UiSetSaveDir(dir);
             form.UiSetNaming(1);
