@@ -95,7 +95,7 @@ namespace LiteGet
 
             _btnZip = Button(BtnKind.Ghost, Glyph.Sheet, Theme.Bg, delegate { OpenZip(); });
             _btnOpenSave = Button(BtnKind.Ghost, Glyph.Folder, Theme.Bg, delegate { OpenSaveDir(); });
-            Resize += delegate { _btnMax.Icon = WindowState == FormWindowState.Maximized ? Glyph.Restore : Glyph.Maximize; LayoutUi(); };
+            Resize += delegate { _btnMax.Icon = Maximised ? Glyph.Restore : Glyph.Maximize; LayoutUi(); };
         }
 
         private CaptionButton Caption(Glyph icon, EventHandler click)
@@ -164,12 +164,18 @@ namespace LiteGet
             LayoutUi();
         }
 
+        // Bounds before the window filled the working area itself; Empty while it does not. Mono under X11
+        // neither maximises a borderless window without a window manager nor reports the state back.
+        private Rectangle _restore;
+
+        private bool Maximised { get { return WindowState == FormWindowState.Maximized || !_restore.IsEmpty; } }
+
         private void ToggleMaximize()
         {
-            if (WindowState == FormWindowState.Maximized) { WindowState = FormWindowState.Normal; return; }
+            if (WindowState == FormWindowState.Maximized) WindowState = FormWindowState.Normal;
+            else if (!_restore.IsEmpty) { Rectangle r = _restore; _restore = Rectangle.Empty; Bounds = r; }
             // 无边框窗口最大化时别盖住任务栏
-            MaximizedBounds = Screen.FromHandle(Handle).WorkingArea;
-            WindowState = FormWindowState.Maximized;
+            else { _restore = Bounds; Bounds = Screen.FromHandle(Handle).WorkingArea; }
         }
 
         protected override void OnLoad(EventArgs e)
@@ -211,7 +217,7 @@ namespace LiteGet
                     int y = unchecked((short)((long)m.LParam.ToInt64() >> 16));
                     Point c = PointToClient(new Point(x, y));
                     int grip = S(6);
-                    if (WindowState == FormWindowState.Normal)
+                    if (!Maximised && WindowState == FormWindowState.Normal)
                     {
                         bool l = c.X < grip, r = c.X >= ClientSize.Width - grip;
                         bool t = c.Y < grip, b = c.Y >= ClientSize.Height - grip;
