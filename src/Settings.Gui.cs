@@ -106,29 +106,33 @@ namespace LiteGet
             Controls.Add(_btnClose);
             _tip.SetToolTip(_btnClose, Lang.T("关闭"));
 
-            _selConc = MakeSelect(new string[] { Lang.T("1 个"), Lang.T("2 个"), Lang.T("3 个"), Lang.T("4 个"), Lang.T("6 个"), Lang.T("8 个"), Lang.T("12 个") },
+            _selConc = MakeSelect(ConcItems(),
                 IndexOf(_set.Concurrency, 1, 2, 3, 4, 6, 8, 12),
-                Lang.T("同时下载几个文件。开得越大越快，但更容易被服务器限速。"));
+                "同时下载几个文件。开得越大越快，但更容易被服务器限速。");
             // Each change is written straight away; there is no OK or Cancel, and closing the
             // dialog keeps whatever was already saved.
             _selConc.SelectedIndexChanged += delegate { _set.Concurrency = ValueOf(_selConc, 1, 2, 3, 4, 6, 8, 12); Save(); };
 
-            _selRetry = MakeSelect(new string[] { Lang.T("不重试"), Lang.T("1 次"), Lang.T("2 次"), Lang.T("3 次"), Lang.T("5 次") },
+            _selRetry = MakeSelect(RetryItems(),
                 IndexOf(_set.Retry, 0, 1, 2, 3, 5),
-                Lang.T("断线或超时后自动重试几次，网络抖动时很有用。"));
+                "断线或超时后自动重试几次，网络抖动时很有用。");
             _selRetry.SelectedIndexChanged += delegate { _set.Retry = ValueOf(_selRetry, 0, 1, 2, 3, 5); Save(); };
 
-            _selTimeout = MakeSelect(new string[] { Lang.T("15 秒"), Lang.T("30 秒"), Lang.T("60 秒"), Lang.T("2 分钟"), Lang.T("5 分钟") },
+            _selTimeout = MakeSelect(TimeoutItems(),
                 IndexOf(_set.TimeoutSec, 15, 30, 60, 120, 300),
-                Lang.T("单个文件多久没有任何数据进来，就判定为失败。"));
+                "单个文件多久没有任何数据进来，就判定为失败。");
             _selTimeout.SelectedIndexChanged += delegate { _set.TimeoutSec = ValueOf(_selTimeout, 15, 30, 60, 120, 300); Save(); };
 
             // Language picker — first entry follows the system, then the supported languages by
             // their native names. Index 0 means "no saved choice" (cleared Lang).
             _selLang = MakeSelect(LanguageItems(), LanguageIndex(_set.Lang),
-                Lang.T("界面语言"));
+                "界面语言");
             _selLang.SelectedIndexChanged += delegate { OnLanguagePicked(); };
         }
+
+        private static string[] ConcItems() { return new string[] { Lang.T("1 个"), Lang.T("2 个"), Lang.T("3 个"), Lang.T("4 个"), Lang.T("6 个"), Lang.T("8 个"), Lang.T("12 个") }; }
+        private static string[] RetryItems() { return new string[] { Lang.T("不重试"), Lang.T("1 次"), Lang.T("2 次"), Lang.T("3 次"), Lang.T("5 次") }; }
+        private static string[] TimeoutItems() { return new string[] { Lang.T("15 秒"), Lang.T("30 秒"), Lang.T("60 秒"), Lang.T("2 分钟"), Lang.T("5 分钟") }; }
 
         private static string[] LanguageItems()
         {
@@ -184,6 +188,11 @@ namespace LiteGet
         private void Retranslate()
         {
             _tip.SetToolTip(_btnClose, Lang.T("关闭"));
+            // SetItems keeps each picker's index, so only the wording changes.
+            _selConc.SetItems(ConcItems());
+            _selRetry.SetItems(RetryItems());
+            _selTimeout.SetItems(TimeoutItems());
+            foreach (SoftSelect s in new[] { _selConc, _selRetry, _selTimeout, _selLang }) _tip.SetToolTip(s, Lang.T((string)s.Tag));
             _selLang.SetItems(LanguageItems());
             // SetItems replaces the list, so the index is restored from the saved code rather than
             // relying on the old selection.
@@ -194,13 +203,15 @@ namespace LiteGet
             Invalidate(true);
         }
 
+        /// <summary>tip is the Lang key of the tooltip, kept in Tag so Retranslate can look it up again.</summary>
         private SoftSelect MakeSelect(string[] items, int index, string tip)
         {
             SoftSelect s = new SoftSelect();
             s.SetItems(items);
             s.SelectedIndex = index;
             Controls.Add(s);
-            _tip.SetToolTip(s, tip);
+            s.Tag = tip;
+            _tip.SetToolTip(s, Lang.T(tip));
             return s;
         }
 

@@ -38,6 +38,8 @@ namespace LiteGet.Tests
                     Assert.Equal("zh-Hant", Lang.Code);
                     Assert.Equal("zh-Hant", Settings.Load().Lang);
                     Assert.Equal("繁體中文", dlg.UiLanguageText);
+                    // the General tab's pickers follow the switch too
+                    Assert.Equal("并发 " + Lang.T("3 个") + " · 重试 " + Lang.T("2 次") + " · 超时 " + Lang.T("30 秒"), dlg.UiGeneralText);
                     dlg.Close();
                 }
             }
