@@ -314,7 +314,8 @@ namespace LiteGet
             if (prefix == total) return true;
             if (fallback && !ctx.TimedOut && ctx.Run.Stop == 0)
             {
-                File.Delete(part);
+                // 清空而不删：这时暂停，.part 照样留着（从头续传）
+                File.WriteAllBytes(part, new byte[0]);
                 ctx.Reset();
                 return false;
             }
