@@ -513,7 +513,7 @@ namespace LiteGet
             catch { }
         }
 
-        /// <summary>Window dragging via the title strip — see BatchMainWindow.WndProc.</summary>
+        /// <summary>Window dragging via the title strip — see MainForm.WndProc.</summary>
         protected override void WndProc(ref Message m)
         {
             // The base handler runs first so the default result can be inspected and only
