@@ -247,7 +247,7 @@ namespace LiteGet
             // truncation changes the rest of the layout.
             if (gr.clamped) return true;   // 超长被截断时不再检查后续位置
             if (gr.w2 > 0 && gr.x2 != gr.x1 + gr.w1 + gr.gapS) return false;
-            if (gr.x2 + gr.w2 > gr.right) return false;
+            if (gr.w2 > 0 && gr.x2 + gr.w2 > gr.right) return false;
             return true;
         }
 

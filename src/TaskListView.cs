@@ -39,14 +39,14 @@ namespace LiteGet
             _menu.Opening += delegate(object s, CancelEventArgs e)
             {
                 // Open needs a Done state and a file still on disk. Items are addressed by index:
-                // 0 Open, 1 Folder, 3 CopyPath, 6 Retry, 7 Remove. Indices 2 and 5 are separators
-                // and 4 (CopyLink) is left enabled. Reordering AddItem calls breaks this mapping.
+                // 0 Open, 1 Folder, 4 CopyPath, 6 Retry, 7 Remove. Indices 2 and 5 are separators
+                // and 3 (CopyLink) is left enabled. Reordering AddItem calls breaks this mapping.
                 bool done = _menuTarget != null && _menuTarget.State == DlState.Done && System.IO.File.Exists(_menuTarget.FilePath);
                 // Assumes FilePath is non-null. A null path would throw here when the menu opens.
                 bool hasPath = _menuTarget != null && _menuTarget.FilePath.Length > 0;
                 _menu.Items[0].Enabled = done;
                 _menu.Items[1].Enabled = hasPath;
-                _menu.Items[3].Enabled = hasPath;
+                _menu.Items[4].Enabled = hasPath;
                 _menu.Items[6].Enabled = _menuTarget != null;
                 _menu.Items[7].Enabled = _menuTarget != null;
             };
@@ -371,6 +371,8 @@ namespace LiteGet
             using (SolidBrush b = new SolidBrush(Color.White)) g.FillRectangle(b, new Rectangle(0, 0, Width, Height));
 
             List<DownloadTask> vis = VisibleItems();
+            // Removed rows or a taller control shrink the range, so the offset is pulled back into it.
+            _scroll = Math.Max(0, Math.Min(MaxScroll, _scroll));
             Cols c = Metrics();
             int headH = c.headH;
 

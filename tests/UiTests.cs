@@ -1,6 +1,8 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -19,6 +21,26 @@ namespace LiteGet.Tests
                 list.DrawToBitmap(bmp, new Rectangle(0, 0, 640, 400));
                 list.Items.Clear();
                 list.DrawToBitmap(bmp, new Rectangle(0, 0, 640, 400));
+            }
+        }
+
+        [Fact]
+        public void RowMenuWithoutASavePathKeepsCopyLinkAndDisablesCopyPath()
+        {
+            using (var form = new Form { Width = 700, Height = 450 })
+            using (var list = new TaskListView { Width = 640, Height = 400 })
+            {
+                form.Controls.Add(list);
+                form.Show();
+                list.Items.Add(new DownloadTask("http://127.0.0.1/a.bin", "") { State = DlState.Failed });
+                typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(list, new object[] { new MouseEventArgs(MouseButtons.Right, 1, 100, 50, 0) });
+                var menu = (ContextMenuStrip)typeof(TaskListView).GetField("_menu", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(list);
+                Func<string, bool> enabled = key => menu.Items.Cast<ToolStripItem>().Single(i => i.Text == Lang.T(key)).Enabled;
+                Assert.True(enabled("复制下载链接"));
+                Assert.False(enabled("复制保存路径"));
+                Assert.False(enabled("打开所在文件夹"));
+                menu.Close();
             }
         }
 
