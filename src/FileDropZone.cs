@@ -60,8 +60,7 @@ namespace LiteGet
         protected override void OnMouseMove(MouseEventArgs e)
         {
             base.OnMouseMove(e);
-            // Both branches give the same cursor.
-            Cursor = (_fileName.Length > 0 && _clearRect.Contains(e.Location)) ? Cursors.Hand : Cursors.Hand;
+            Cursor = Cursors.Hand;
         }
 
         protected override void OnMouseUp(MouseEventArgs e)
@@ -86,15 +85,13 @@ namespace LiteGet
             Graphics gr = e.Graphics;
             gr.SmoothingMode = SmoothingMode.AntiAlias;
             float k = Theme.K(this);
-            Rectangle minFull = new Rectangle(0, 0, Width, Height);
-            Color bgMin = _over ? Theme.AccentSoft : Theme.CardSubtle;
-            Gfx.FillRound(gr, minFull, 9, bgMin);
+            Color bg = _over ? Theme.AccentSoft : Theme.CardSubtle;
+            Gfx.FillRound(gr, new Rectangle(0, 0, Width, Height), 9, bg);
 
             // 虚线圆角边框
-            Rectangle inner = new Rectangle(0, 0, Width, Height);
             // The path is one pixel smaller than the control so that the right and bottom edges of
             // the stroke are not clipped.
-            using (GraphicsPath gp = Gfx.Round(new Rectangle(inner.X, inner.Y, inner.Width - 1, inner.Height - 1), 9))
+            using (GraphicsPath gp = Gfx.Round(new Rectangle(0, 0, Width - 1, Height - 1), 9))
             using (Pen p = new Pen(_over ? Theme.Accent : (_fileName.Length > 0 ? Theme.AccentLine : Theme.BorderStrong), 1.2f))
             {
                 p.DashStyle = DashStyle.Dash;
@@ -135,15 +132,14 @@ namespace LiteGet
 
             // 选中态：图标 + 文件名 + 说明（同一行），整体左右居中；右端是圆形清除按钮
             gr.tileSize = (int)Math.Round(30f * k);
-            int clearSvg = (int)Math.Round(20f * k);
+            int clearSize = (int)Math.Round(20f * k);
             // The clear button is a 20-scaled square, 12 scaled pixels from the right edge and
             // centered vertically.
-            _clearRect = new Rectangle(Width - clearSvg - (int)Math.Round(12f * k), (Height - clearSvg) / 2, clearSvg, clearSvg);
+            _clearRect = new Rectangle(Width - clearSize - (int)Math.Round(12f * k), (Height - clearSize) / 2, clearSize, clearSize);
             int nameW = Gfx.TextWFit(g, _fileName, Theme.T95);
             int detW = _detail.Length > 0 ? Gfx.TextWFit(g, _detail, Theme.T825) : 0;
             int nameA = nameW, detA = detW;
-            int detAW = detA;
-            int groupW2 = gr.tileSize + gap + nameA + (detAW > 0 ? subGap + detAW : 0);
+            int groupW2 = gr.tileSize + gap + nameA + (detA > 0 ? subGap + detA : 0);
             // Content must end 10 scaled pixels before the clear button.
             int rightWall = _clearRect.Left - (int)Math.Round(10f * k);
             // The row width available from the left padding to the wall is at least 40 scaled
@@ -161,8 +157,7 @@ namespace LiteGet
                 // The detail can shrink to 0, and a zero width drops it and its gap from the
                 // group.
                 detA = Math.Max(0, Math.Min(detW, avail - nameA - subGap));
-                detAW = detA;
-                groupW2 = gr.tileSize + gap + nameA + (detAW > 0 ? subGap + detAW : 0);
+                groupW2 = gr.tileSize + gap + nameA + (detA > 0 ? subGap + detA : 0);
             }
             gr.left = left2; gr.right = left2 + groupW2;
             gr.tile = left2;
@@ -175,7 +170,7 @@ namespace LiteGet
         {
             if (!gr.filled)
             {
-                Icons.Draw(g, Glyph.Sheet, new Rectangle(gr.tile, (Height - gr.tileSize) / 2, gr.tileSize, gr.tileSize), Theme.Accent, 1.5f * 1f);
+                Icons.Draw(g, Glyph.Sheet, new Rectangle(gr.tile, (Height - gr.tileSize) / 2, gr.tileSize, gr.tileSize), Theme.Accent, 1.5f);
                 // The label rectangle gets 4 extra scaled pixels so rounding in the measurement
                 // does not clip its last glyph.
                 Gfx.TxtV(g, LabelText, Theme.T95, Theme.Ink, new Rectangle(gr.x1, 0, gr.w1 + (int)Math.Round(4f * k), Height), TextFormatFlags.Default);
@@ -201,7 +196,7 @@ namespace LiteGet
 
         private static float[] MakePattern()
         {
-            return new System.Collections.Generic.List<float>() { 3.5f, 3f }.ToArray();
+            return new[] { 3.5f, 3f };
         }
 
         private Group ProbeGroup()
