@@ -83,8 +83,6 @@ namespace LiteGet
         // 测试钉子：打印布局诊断信息，方便确认控件树 z 轴/可见性/布局正确
         internal string HintDebug()
         {
-            // The result of this call is discarded.
-            if (Parent != null) Parent.Controls.GetChildIndex(this);
             return "hint.Visible=" + _hint.Visible
                 + " bounds=" + _hint.Bounds
                 + " parent=" + (_hint.Parent == null ? "null" : _hint.Parent.GetType().Name)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
@@ -15,7 +16,7 @@ namespace LiteGet
 
         public event EventHandler SelectedIndexChanged;
 
-        private readonly System.Collections.Generic.List<string> _items = new System.Collections.Generic.List<string>();
+        private readonly List<string> _items = new List<string>();
         private int _index = -1;
 
         public SoftSelect()
@@ -173,9 +174,9 @@ namespace LiteGet
             Gfx.FillRound(g, rect, 7, bg);
             Gfx.StrokeRound(g, rect, 7, (_hover || _open) ? Theme.BorderStrong : Theme.Border, 1f);
 
-            int textW = TextRectWidth;            // 去掉右侧的下拉箭头那段位置
             Color ink = Enabled ? Theme.Ink : Theme.InkFaint;
-            Gfx.TxtV(g, SelectedText, Font, ink, new Rectangle(PadLeft, 0, textW, Height), TextFormatFlags.Default);
+            // TextRect stops short of the caret on the right.
+            Gfx.TxtV(g, SelectedText, Font, ink, TextRect, TextFormatFlags.Default);
 
             Icons.Draw(g, Glyph.CaretDown, CaretRect, Theme.InkSub, 1.3f);
         }

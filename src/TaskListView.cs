@@ -396,7 +396,7 @@ namespace LiteGet
             }
 
             // rows clip to the area below the header
-            Region sv = g.Clip;
+            Region oldClip = g.Clip;
             // Keeps scrolled rows from drawing over the header. The previous clip is restored
             // after the loop.
             g.SetClip(new Rectangle(0, headH, Width, Math.Max(0, Height - headH)));
@@ -409,7 +409,7 @@ namespace LiteGet
                 bool hover = _hoverRow == i;
                 // Compares references, so two distinct tasks with equal fields are never both
                 // highlighted.
-                if ((object)_selected == (object)t)
+                if (_selected == t)
                 {
                     Gfx.FillRound(g, new Rectangle(6, op.Y + 1, op.Width - 12, op.Height - 2), 7, Theme.AccentSoft);
                     Gfx.FillRound(g, new Rectangle(6, op.Y + (int)(10 * k), (int)Math.Round(3 * k), op.Height - (int)(20 * k)), 2, Theme.Accent);
@@ -487,7 +487,7 @@ namespace LiteGet
                     Gfx.TxtV(g, Lang.T("打开"), Theme.T85, Theme.InkFaint, ob, TextFormatFlags.HorizontalCenter);
                 }
             }
-            g.Clip = sv;
+            g.Clip = oldClip;
 
             // scrollbar
             int max = MaxScroll;
