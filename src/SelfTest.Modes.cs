@@ -152,7 +152,7 @@ namespace LiteGet
                 r.Check("Lang：英文基线 " + Lang.BaseCount + " 条，中文无表", Lang.BaseCount == Lang.BaseKeys.Count && Lang.TableOf("zh") == null, null);
                 foreach (LangDef d in Lang.All)
                 {
-                    List<string> miss = Lang.MissingKeys(d.Code), extra = Lang.DuplicateKeys(d.Code);
+                    List<string> miss = Lang.MissingKeys(d.Code), extra = Lang.ExtraKeys(d.Code);
                     // 缺的条目退回英文显示，只列出；多出的（基线里没有的）条目算错
                     r.Check("Lang " + d.Code + "：缺 " + miss.Count + " 条（退回英文），多余 " + extra.Count + " 条", extra.Count == 0,
                         (miss.Count > 0 ? "缺：" + string.Join(" | ", miss) : string.Empty) + (extra.Count > 0 ? " 多余：" + string.Join(" | ", extra) : string.Empty));
@@ -376,7 +376,7 @@ namespace LiteGet
                 Pump(150);
                 r.Check(tag + "升级对话框：布局合理，正文 3 行内", u.UiLayoutSane() && u.UiFits(3), u.UiMetrics());
                 r.Check(tag + "升级对话框：居中于主窗口", u.UiCenteredOnOwner(), u.UiPlacementText);
-                r.Check(tag + "升级对话框：按钮文字", u.UiGoButtonText == Lang.T("前往官网下载") && u.UiLaterButtonText == Lang.T("确定"), u.UiGoButtonText + " / " + u.UiLaterButtonText);
+                r.Check(tag + "升级对话框：按钮文字", u.UiGoButtonText == Lang.T("前往官网下载") && u.UiConfirmButtonText == Lang.T("确定"), u.UiGoButtonText + " / " + u.UiConfirmButtonText);
                 if (full)
                 {
                     r.Check("升级对话框：标题、版本、地址", u.UiTitleText == Lang.T("有可用更新") && u.UiCurrentVersion == "v" + AppInfo.Number

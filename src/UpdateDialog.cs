@@ -32,7 +32,7 @@ namespace LiteGet
         private float _k = 1f;
         private int _lineH;
         private bool _exitRequested;
-        private SoftButton _btnLater;
+        private SoftButton _btnConfirm;
         private SoftButton _btnGo;
         private Rectangle _card;
         private Rectangle _iconTile;
@@ -110,10 +110,10 @@ namespace LiteGet
 
         private void Build()
         {
-            _btnLater = new SoftButton { Kind = BtnKind.Secondary, Text = Lang.T("确定") };
-            _btnLater.Click += (a, b) => OnConfirm();
-            Controls.Add(_btnLater);
-            _tip.SetToolTip(_btnLater, Lang.T("退出程序（必须升级后才能继续使用）"));
+            _btnConfirm = new SoftButton { Kind = BtnKind.Secondary, Text = Lang.T("确定") };
+            _btnConfirm.Click += (a, b) => OnConfirm();
+            Controls.Add(_btnConfirm);
+            _tip.SetToolTip(_btnConfirm, Lang.T("退出程序（必须升级后才能继续使用）"));
 
             _btnGo = new SoftButton { Kind = BtnKind.Primary, Icon = Glyph.Download, Text = Lang.T("前往官网下载") };
             // The page is opened before closing, so the browser launch is already under way when
@@ -235,8 +235,8 @@ namespace LiteGet
             _lineH = S(16);
             // --- 区域 1：品牌条（46 逻辑 px）---
             // --- 区域 2：版本卡片（标题 + 版本胶囊）---
-            int CardTop = S(TitleH + 14);
-            _card = new Rectangle(S(PadX), CardTop, Math.Max(S(200), ClientSize.Width - S(PadX) * 2), Math.Max(S(120), ClientSize.Height - CardTop - S(PadX)));
+            int cardTop = S(TitleH + 14);
+            _card = new Rectangle(S(PadX), cardTop, Math.Max(S(200), ClientSize.Width - S(PadX) * 2), Math.Max(S(120), ClientSize.Height - cardTop - S(PadX)));
             int cx = _card.X + S(20);
             int cw = Math.Max(S(120), _card.Width - S(40));
             _iconTile = new Rectangle(cx, _card.Y + S(18), S(44), S(44));
@@ -282,7 +282,7 @@ namespace LiteGet
             // The primary button is placed first because the secondary one is positioned from its
             // left edge, 10 px further left.
             _btnGo.FitWidth(); _btnGo.SetBounds(_card.Right - S(20) - _btnGo.Width, btnY, _btnGo.Width, btnH);
-            _btnLater.FitWidth(); _btnLater.SetBounds(_btnGo.Left - S(10) - _btnLater.Width, btnY, _btnLater.Width, btnH);
+            _btnConfirm.FitWidth(); _btnConfirm.SetBounds(_btnGo.Left - S(10) - _btnConfirm.Width, btnY, _btnConfirm.Width, btnH);
         }
 
         private void LayoutUi()
@@ -298,7 +298,7 @@ namespace LiteGet
             int unit = Math.Max(1, TextW(g, "字", Theme.T85));
             // Estimates capacity from the width of one CJK glyph; a 384 px body and a 16 px glyph
             // give 24 characters per line, 72 in all, and at least 8 per line are always allowed.
-            var cap = (int)((double)(Math.Max(8, _body.Width / unit)) * MaxBodyLines);
+            int cap = Math.Max(8, _body.Width / unit) * MaxBodyLines;
             if (t.Length <= cap) return t;
             // Over the cap, the text is cut to cap−1 characters and an ellipsis is added, so the
             // result stays within the cap (72 → 71 + "…").
@@ -421,7 +421,7 @@ namespace LiteGet
         internal string UiMinimumText { get { return MinimumText(); } }
         internal string UiHintText { get { return HintText(); } }
         internal string UiGoButtonText { get { return _btnGo.Text; } }
-        internal string UiLaterButtonText { get { return _btnLater.Text; } }
+        internal string UiConfirmButtonText { get { return _btnConfirm.Text; } }
         internal void UiTriggerConfirm() { OnConfirm(); }
 
         /// <summary>
@@ -434,7 +434,7 @@ namespace LiteGet
             return "card=" + _card + " tile=" + _iconTile + " body=" + _body
                 + " hint2=" + _hint2 + " divider=" + _divider
                 + " chipFrom=" + _chipFrom + " chipTo=" + _chipTo
-                + " go=" + _btnGo.Bounds + " later=" + _btnLater.Bounds
+                + " go=" + _btnGo.Bounds + " later=" + _btnConfirm.Bounds
                 + " k=" + _k + (UiLayoutIssue().Length == 0 ? "  [layout ok]" : "  [layout BAD: " + UiLayoutIssue() + "]");
         }
 
@@ -449,8 +449,8 @@ namespace LiteGet
             if (!_card.Contains(_hint2)) return "hint2 越出卡片";
             if (!_card.Contains(_divider)) return "divider 越出卡片";
             if (!_card.Contains(_btnGo.Bounds)) return "go 按钮越出卡片";
-            if (!_card.Contains(_btnLater.Bounds)) return "later 按钮越出卡片";
-            if (_btnLater.Left < _card.Left + S(10)) return "later 按钮贴左边界";
+            if (!_card.Contains(_btnConfirm.Bounds)) return "later 按钮越出卡片";
+            if (_btnConfirm.Left < _card.Left + S(10)) return "later 按钮贴左边界";
             if (_divider.Y <= _body.Bottom) return "divider 与正文重叠";
             if (_btnGo.Top < _divider.Y) return "按钮压在说明区上";
             if (_chipTo.Right > _card.Right - S(20)) return "版本 chip 越出卡片";
