@@ -38,7 +38,7 @@ namespace LiteGet
         private int _hoverTab = -1;
         private bool _hoverLink;
         private bool _langBusy;         // guards the picker against re-entry while it retranslates
-        private readonly Rectangle[] _tabRects = new Rectangle[3];
+        private readonly Rectangle[] _tabRects = new Rectangle[TabCount];
         private CaptionButton _btnClose;
         private SoftSelect _selConc, _selRetry, _selTimeout;
         private SoftSelect _selLang;
@@ -528,8 +528,8 @@ namespace LiteGet
                     // WM_NCHITTEST packs the screen point as two signed 16-bit values, so the
                     // short casts keep negative coordinates on a monitor left of or above the
                     // primary one; for example an x of 0xFFF6 becomes -10, not 65526.
-                    int x = unchecked((short)(long)m.LParam.ToInt64());
-                    int y = unchecked((short)((long)m.LParam.ToInt64() >> 16));
+                    int x = unchecked((short)m.LParam.ToInt64());
+                    int y = unchecked((short)(m.LParam.ToInt64() >> 16));
                     Point c = PointToClient(new Point(x, y));
                     // Reporting HTCAPTION for the top strip lets Windows move the borderless
                     // window as if the strip were a real title bar.
