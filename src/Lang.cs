@@ -1,13 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
-using System.Net.Http;
-using System.IO;
-using System.IO.Compression;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Drawing;
-using System.Windows.Forms;
 
 namespace LiteGet
 {
@@ -471,7 +463,7 @@ namespace LiteGet
         }
 
         // ---- 检查用的接口 ----
-        internal static System.Collections.Generic.ICollection<string> BaseKeys { get { return En.Keys; } }
+        internal static ICollection<string> BaseKeys { get { return En.Keys; } }
         /// <summary>
         /// This is the number of keys in the English baseline, which is the count every complete
         /// language table should have.
@@ -482,7 +474,7 @@ namespace LiteGet
         /// Returns null for "zh" because Chinese has no table. Any other code builds a fresh copy,
         /// apart from "en", which returns En.
         /// </summary>
-        internal static System.Collections.Generic.Dictionary<string, string> TableOf(string code)
+        internal static Dictionary<string, string> TableOf(string code)
         {
             // An unknown code gets En through TableFor's default branch, so the checks treat it as
             // complete English rather than failing.
@@ -490,11 +482,11 @@ namespace LiteGet
         }
 
         // 审计：这门语言还没填的原文（退回英文显示）
-        internal static System.Collections.Generic.List<string> MissingKeys(string code)
+        internal static List<string> MissingKeys(string code)
         {
             // The result keeps the order in which En lists its keys, so missing entries appear in
             // the same order as the English table.
-            var miss = new System.Collections.Generic.List<string>();
+            var miss = new List<string>();
             // Chinese has nothing to miss because every key is its own text.
             if (code == "zh") return miss;
             var t = TableFor(code);
@@ -507,12 +499,12 @@ namespace LiteGet
         }
 
         // 审计：表里有、但英文基线里没有的条目
-        internal static System.Collections.Generic.List<string> DuplicateKeys(string code)
+        internal static List<string> ExtraKeys(string code)
         {
             // Reports table entries whose keys are not in the English baseline, such as a key with
             // a typo or a leftover key. True duplicate keys cannot reach this point, because
             // building the table would already have thrown.
-            var issues = new System.Collections.Generic.List<string>();
+            var issues = new List<string>();
             var t = TableOf(code);
             if (t == null) return issues;
             // Counts how many baseline keys the table contains. Any table entries beyond that
@@ -524,7 +516,7 @@ namespace LiteGet
             // 条，与基线匹配 203 条", meaning two extra keys. A table that lacks some keys and has no
             // extras gives no issue here; MissingKeys reports those.
             if (matched != t.Count)
-                issues.Add(code + ": 表内 " + t.Count.ToString() + " 条，与基线匹配 " + matched.ToString() + " 条");
+                issues.Add(code + ": 表内 " + t.Count + " 条，与基线匹配 " + matched + " 条");
             return issues;
         }
 

@@ -55,7 +55,7 @@ namespace LiteGet.Tests
         [Fact]
         public void NoTableHoldsKeysOutsideEnglish()
         {
-            foreach (var d in Lang.All) Assert.Empty(Lang.DuplicateKeys(d.Code));
+            foreach (var d in Lang.All) Assert.Empty(Lang.ExtraKeys(d.Code));
         }
     }
 
