@@ -624,7 +624,7 @@ namespace LiteGet
             base.Dispose(disposing);
         }
 
-        // ---- test hooks (issue 7's --uitest / --shot* / --clicktest and the tests) --------------
+        // ---- test hooks (--uitest / --shot* / --clicktest and the tests) ------------------------
         internal bool UiQuiet { get; set; }
         internal string UiLastMessage { get { return _last; } }
         internal string UiStatusText { get { return _status(); } }
