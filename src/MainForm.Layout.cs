@@ -213,8 +213,8 @@ namespace LiteGet
                 base.WndProc(ref m);
                 if ((int)m.Result == 1)
                 {
-                    int x = unchecked((short)(long)m.LParam.ToInt64());
-                    int y = unchecked((short)((long)m.LParam.ToInt64() >> 16));
+                    int x = unchecked((short)m.LParam.ToInt64());
+                    int y = unchecked((short)(m.LParam.ToInt64() >> 16));
                     Point c = PointToClient(new Point(x, y));
                     int grip = S(6);
                     if (!Maximised && WindowState == FormWindowState.Normal)
@@ -283,7 +283,7 @@ namespace LiteGet
             Place(_btnSettings, new Rectangle(w - S(14) - cb * 4, S(7), cb, ch));
 
             Rectangle p = _pasteCard;
-            int x = RightRow(p.Right - S(12), p.Y + S(10), S(28), S(4), _btnClearPaste, _btnClip);
+            RightRow(p.Right - S(12), p.Y + S(10), S(28), S(4), _btnClearPaste, _btnClip);
             Place(_paste, new Rectangle(p.X + S(16), p.Y + S(46), p.Width - S(32), p.Height - S(46) - S(40)));
 
             Rectangle im = _importCard;
@@ -292,7 +292,7 @@ namespace LiteGet
             Place(_btnTemplate, new Rectangle(im.X + S(16), im.Y + S(152), _btnTemplate.Width, bh));
 
             Rectangle o = _optCard;
-            x = RightRow(o.Right - S(16), o.Y + S(16), bh, S(8), _btnOpenDir, _btnFolder);
+            int x = RightRow(o.Right - S(16), o.Y + S(16), bh, S(8), _btnOpenDir, _btnFolder);
             int px = _saveLabel.Right + S(14);
             _pathBox = new Rectangle(px, o.Y + S(16), Math.Max(S(60), x - S(8) - px), bh);
             _naming.FitWidth();
