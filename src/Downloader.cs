@@ -368,7 +368,7 @@ namespace LiteGet
                 r.Close();
                 throw new DlError(Lang.F("服务器返回 {0} {1}", (int)r.StatusCode, r.StatusDescription), false);
             }
-            ctx.Headers = true;
+            ctx.GotHeaders = true;
             ctx.Last = Environment.TickCount;
             if (main) Seen(resp);
             string type = resp.ContentType ?? string.Empty;
@@ -516,7 +516,7 @@ namespace LiteGet
         private static string Describe(Ctx ctx, Exception ex)
         {
             if (ctx.TimedOut)
-                return ctx.Headers ? Lang.F("下载超时（{0} 秒没有收到数据）", ctx.Run.TimeoutSec) : Lang.T("连接服务器超时");
+                return ctx.GotHeaders ? Lang.F("下载超时（{0} 秒没有收到数据）", ctx.Run.TimeoutSec) : Lang.T("连接服务器超时");
             if (ex is DlError) return ex.Message;
             if (ex is UnauthorizedAccessException) return Lang.T("没有权限写入文件");
             var w = ex as WebException;
@@ -556,7 +556,7 @@ namespace LiteGet
             public Run Run;
             public DownloadTask Task;
             public volatile int Last = Environment.TickCount;
-            public volatile bool Headers, TimedOut, Aborted;
+            public volatile bool GotHeaders, TimedOut, Aborted;
             public int ShownAt, SpeedAt = Environment.TickCount;
             public long SpeedBytes;
             private readonly List<HttpWebRequest> _reqs = new List<HttpWebRequest>();
