@@ -294,14 +294,14 @@ namespace LiteGet
             form.UiStart();
             bool ended = PumpUntil(() => !form.UiRunning, 60000);
             Pump(300);
-            List<DownloadTask> t = form.UiTasks;
-            r.Check("开始下载：4 个任务，60 秒内结束", ended && t.Count == 4, t.Count + " 个任务 · " + form.UiStatusText);
-            if (t.Count != 4) return;
+            List<DownloadTask> tasks = form.UiTasks;
+            r.Check("开始下载：4 个任务，60 秒内结束", ended && tasks.Count == 4, tasks.Count + " 个任务 · " + form.UiStatusText);
+            if (tasks.Count != 4) return;
             string[] want = { "001_small.txt", "002_big.bin", "003_季度报告.pdf" };
             for (int i = 0; i < 3; i++)
-                r.Check("任务 " + (i + 1) + "：完成，按「序号_文件名」保存为 " + want[i], IsDone(t[i]) && Path.GetFileName(t[i].FilePath) == want[i]
-                    && Path.GetDirectoryName(t[i].FilePath) == dir, Show(t[i]));
-            r.Check("任务 4：/missing.bin 失败（404）", t[3].State == DlState.Failed && t[3].Error.Contains("404"), Show(t[3]));
+                r.Check("任务 " + (i + 1) + "：完成，按「序号_文件名」保存为 " + want[i], IsDone(tasks[i]) && Path.GetFileName(tasks[i].FilePath) == want[i]
+                    && Path.GetDirectoryName(tasks[i].FilePath) == dir, Show(tasks[i]));
+            r.Check("任务 4：/missing.bin 失败（404）", tasks[3].State == DlState.Failed && tasks[3].Error.Contains("404"), Show(tasks[3]));
             r.Check("状态栏：成功 3 个，失败 1 个", form.UiStatusText.Contains(Lang.F("下载结束 · 成功 {0} 个，失败 {1} 个（可点「重试失败项」）", 3, 1)), form.UiStatusText);
             TaskListView list = form.UiTaskList;
             r.Check("任务列表：第一行「打开」按钮内点得中、外点不中", list.TestOpenHit(0, 3, 3) && !list.TestOpenHit(0, -3, -3), list.TestGeometry(0));

@@ -40,7 +40,7 @@ namespace LiteGet
             "https?://[^\\s\"<>\u2018-\u201D\u2026\u3000-\u303F\uFF01-\uFF0F\uFF1A-\uFF20\uFF3B-\uFF40\uFF5B-\uFF65]+",
             RegexOptions.IgnoreCase);
 
-        private const string Main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+        private const string MainNs = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
         private const string RelNs = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
 
         public static void WriteTemplate(string path)
@@ -66,7 +66,7 @@ namespace LiteGet
                     + "<Relationship Id=\"rId1\" Type=\"" + RelNs + "/officeDocument\" Target=\"xl/workbook.xml\"/>"
                     + "</Relationships>");
                 Part(zip, "xl/workbook.xml",
-                    "<workbook xmlns=\"" + Main + "\" xmlns:r=\"" + RelNs + "\"><sheets>"
+                    "<workbook xmlns=\"" + MainNs + "\" xmlns:r=\"" + RelNs + "\"><sheets>"
                     + "<sheet name=\"" + SecurityElement.Escape(Lang.T("下载清单")) + "\" sheetId=\"1\" r:id=\"rId1\"/>"
                     + "</sheets></workbook>");
                 Part(zip, "xl/_rels/workbook.xml.rels",
@@ -76,7 +76,7 @@ namespace LiteGet
                     + "</Relationships>");
                 // 两种字体：常规 / 加粗（表头）
                 Part(zip, "xl/styles.xml",
-                    "<styleSheet xmlns=\"" + Main + "\">"
+                    "<styleSheet xmlns=\"" + MainNs + "\">"
                     + "<fonts count=\"2\"><font><sz val=\"11\"/><name val=\"Calibri\"/></font><font><b/><sz val=\"11\"/><name val=\"Calibri\"/></font></fonts>"
                     + "<fills count=\"2\"><fill><patternFill patternType=\"none\"/></fill><fill><patternFill patternType=\"gray125\"/></fill></fills>"
                     + "<borders count=\"1\"><border><left/><right/><top/><bottom/><diagonal/></border></borders>"
@@ -86,7 +86,7 @@ namespace LiteGet
                     + "<cellStyles count=\"1\"><cellStyle name=\"Normal\" xfId=\"0\" builtinId=\"0\"/></cellStyles>"
                     + "</styleSheet>");
                 Part(zip, "xl/worksheets/sheet1.xml",
-                    "<worksheet xmlns=\"" + Main + "\">"
+                    "<worksheet xmlns=\"" + MainNs + "\">"
                     + "<cols><col min=\"1\" max=\"1\" width=\"60\" customWidth=\"1\"/><col min=\"2\" max=\"2\" width=\"30\" customWidth=\"1\"/></cols>"
                     + "<sheetData>" + rows + "</sheetData></worksheet>");
             }
